@@ -466,9 +466,11 @@ namespace IxmeVio
                 }
 
                 // The worker may finish after the window has closed, so it only marshals back when
-                // the form still exists; Invoke blocks until the UI thread has run the delegate.
+                // the form still exists; Invoke blocks until the UI thread has run the delegate. The
+                // window can still close after that check or while Invoke waits, and Invoke then
+                // throws, which is ignored because there is no window left to update.
                 if (!this.IsDisposed) {
-                    this.Invoke((MethodInvoker)delegate () {
+                    try { this.Invoke((MethodInvoker)delegate () {
                         // CheckStatus replaces txtLog first, and the action summary is then put in
                         // front of that fresh status, so the newest result shows at the top.
                         CheckStatus();
@@ -484,7 +486,7 @@ namespace IxmeVio
                             MessageBox.Show("Some settings could not be applied:\n\n• " + string.Join("\n• ", errors.ToArray()), 
                                             "Partial Warning - IxdaLio", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
-                    });
+                    }); } catch (Exception) when (this.IsDisposed || this.Disposing || !this.IsHandleCreated) { }
                 }
             });
             // As a background thread, the worker does not keep the process alive after the window
