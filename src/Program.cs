@@ -491,8 +491,8 @@ namespace IxmeVio
             });
             // As a background thread, the worker does not keep the process alive after the window
             // closes.
-            T.IsBackground = true;
-            T.Start();
+            worker.IsBackground = true;
+            worker.Start();
         }
 
         /// <summary>
@@ -507,9 +507,9 @@ namespace IxmeVio
                 ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c " + command);
                 psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
                 psi.UseShellExecute = false; psi.CreateNoWindow = true;
-                using (Process P = Process.Start(psi)) {
-                    string Output = P.StandardOutput.ReadToEnd() + P.StandardError.ReadToEnd();
-                    P.WaitForExit(); return Output;
+                using (Process process = Process.Start(psi)) {
+                    string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                    process.WaitForExit(); return output;
                 }
             } catch { return ""; }
         }
