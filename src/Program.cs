@@ -356,9 +356,9 @@ namespace IxmeVio
 
             // Running means the service is running now, separate from whether its start type is
             // disabled.
-            string isRunning = RunCmd("sc query wuauserv").Contains("RUNNING") ? "Running" : "Stopped";
+            string runState = RunCmd("sc query wuauserv").Contains("RUNNING") ? "Running" : "Stopped";
             txtLog.Text = $"=== CURRENT SYSTEM STATUS ===\r\n" +
-                          $"Windows Update (wuauserv)  : {(isDisabled ? "Disabled" : "Enabled")} ({isRunning})\r\n" +
+                          $"Windows Update (wuauserv)  : {(isDisabled ? "Disabled" : "Enabled")} ({runState})\r\n" +
                           $"Group Policy (NoAutoUpdate): {registryState}\r\n" +
                           $"Run on Startup             : {(IsStartupEnabled() ? "Enabled" : "Disabled")}\r\n" +
                           $"Admin Privileges           : {(IsAdmin() ? "Yes" : "No (Limited)")}";
@@ -394,7 +394,7 @@ namespace IxmeVio
             bool doBits = chkBits.Checked;
             bool doReg = chkRegistry.Checked;
 
-            Thread T = new Thread(delegate () {
+            Thread worker = new Thread(delegate () {
                 StringBuilder sb = new StringBuilder();
                 List<string> errors = new List<string>();
 
