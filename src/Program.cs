@@ -317,8 +317,7 @@ namespace IxmeVio
         /// </summary>
         private bool ServiceExists(string serviceName)
         {
-            string Output = RunCmd("sc query " + serviceName);
-            return !Output.Contains("1060");
+            return !RunCmd("sc query " + serviceName).Contains("1060");
         }
 
         /// <summary>
